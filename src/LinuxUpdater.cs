@@ -302,14 +302,7 @@ public class LinuxUpdater
         }
 
         var now = args.Contains("--now");
-        // Environment variables are added after the JSON file, so they override it. A missing file
-        // or section leaves the defaults.
-        var settings = new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(configDir, "appsettings.json"), optional: true)
-            .AddEnvironmentVariables()
-            .Build()
-            .GetSection("MonitorSettings")
-            .Get<MonitorSettings>() ?? new MonitorSettings();
+        var settings = ReadSettings(configDir);
 
         if (string.IsNullOrWhiteSpace(settings.ApiKey))
         {
@@ -337,6 +330,21 @@ public class LinuxUpdater
             logger.LogError("Update failed: {Message}", ex.Message);
             return 1;
         }
+    }
+
+    /// <summary>
+    /// The settings of the program in <paramref name="configDir"/>, which the service reads too.
+    /// </summary>
+    public static MonitorSettings ReadSettings(string configDir)
+    {
+        // Environment variables are added after the JSON file, so they override it. A missing file
+        // or section leaves the defaults.
+        return new ConfigurationBuilder()
+            .AddJsonFile(Path.Combine(configDir, "appsettings.json"), optional: true)
+            .AddEnvironmentVariables()
+            .Build()
+            .GetSection("MonitorSettings")
+            .Get<MonitorSettings>() ?? new MonitorSettings();
     }
 
     /// <summary>
