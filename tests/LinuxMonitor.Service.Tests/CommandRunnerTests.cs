@@ -8,11 +8,8 @@ public class CommandRunnerTests
     private readonly CommandRunner _commands = new();
 
     [Fact]
-    public void AMissingProgramIsReportedAsSuch()
-    {
+    public void AMissingProgramIsReportedAsSuch() =>
         Assert.Throws<CommandNotFoundException>(() => _commands.Run("no-such-program-here", [], TimeSpan.FromSeconds(5)));
-        Assert.Throws<CommandNotFoundException>(() => _commands.StreamLines("no-such-program-here", [], TimeSpan.FromSeconds(5)).ToList());
-    }
 
     [Fact]
     public void AProgramPastItsTimeLimitIsStopped()

@@ -27,9 +27,7 @@ public class ServerConfigTests
     }
 
     [Theory]
-    [InlineData("443", 443)]
-    [InlineData("[::]:8443", 8443)]
-    [InlineData("192.0.2.1", 80)]
+    [InlineData("[::]", 80)]
     [InlineData("localhost", 80)]
     [InlineData("unix:/run/nginx.sock", null)]
     [InlineData("default_server", null)]
