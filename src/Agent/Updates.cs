@@ -93,19 +93,21 @@ public static class UpdateCheck
 
         var folder = Directory.CreateDirectory(Path.Combine(state.WorkDirectory, "download-" + Guid.NewGuid().ToString("N"))).FullName;
         var file = Path.Combine(folder, "linuxmonitor." + package);
+        var verified = false;
         try
         {
             await source.DownloadAsync(offer, file, cancellationToken);
-            if (ReleaseSignature.Verify(file, offer.Signature, publicKey))
-                return (offer, file);
+            verified = ReleaseSignature.Verify(file, offer.Signature, publicKey);
         }
-        catch
+        finally
         {
-            Directory.Delete(folder, recursive: true);
-            throw;
+            // The caller deletes the folder of a release it takes; any other is deleted here.
+            if (!verified)
+                Directory.Delete(folder, recursive: true);
         }
+        if (verified)
+            return (offer, file);
         logger.LogError("linuxmonitor {Version} does not match its signature: not installing it", offer.Version);
-        Directory.Delete(folder, recursive: true);
         return null;
     }
 }
