@@ -1,3 +1,4 @@
+using WindowsMonitor.Agent;
 using WindowsMonitor.Agent.Configuration;
 
 namespace LinuxMonitor.Service.Platform;
@@ -11,4 +12,7 @@ public record LinuxUpdatePaths(string Program, string StateDirectory, string Wor
     /// <summary>The running build's <c>linuxmonitor</c> and the configured data directory.</summary>
     public static LinuxUpdatePaths Installed(MonitorSettings settings) =>
         new(Path.Combine(AppContext.BaseDirectory, "linuxmonitor"), settings.DataDirectory, Path.Combine(settings.DataDirectory, "update"));
+
+    /// <summary>The markers that the self-update and the service share.</summary>
+    public UpdateState State => new(Path.Combine(StateDirectory, "updates"), WorkDirectory);
 }

@@ -45,7 +45,7 @@ public class LinuxUpdater
     /// </summary>
     public TimeSpan? ConfirmationTimeout { get; init; }
 
-    private UpdateState State => new(Path.Combine(_paths.StateDirectory, "updates"), _paths.WorkDirectory);
+    private UpdateState State => _paths.State;
 
     private string LastCheckPath => Path.Combine(_paths.WorkDirectory, "last-check");
 

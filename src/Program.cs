@@ -24,8 +24,7 @@ var commands = new CommandRunner();
 IEventLogSource events = new JournalEventLogSource(commands);
 IServiceSource services = new SystemdServiceSource(commands);
 ICertificateSource certificates = new LinuxCertificateSource(new HostFiles("/"), settings.CertificatePaths, logger);
-var paths = LinuxUpdatePaths.Installed(settings);
-var updates = new UpdateState(Path.Combine(paths.StateDirectory, "updates"), paths.WorkDirectory);
+var updates = LinuxUpdatePaths.Installed(settings).State;
 
 using var stopping = new CancellationTokenSource();
 void Stop(PosixSignalContext context)

@@ -54,7 +54,9 @@ public sealed class SelfUpdateTests : IDisposable
 
     private string Program => Path.Combine(_installed, "linuxmonitor");
 
-    private UpdateState ServiceState => new(Path.Combine(_data, "updates"), Path.Combine(_data, "update"));
+    private LinuxUpdatePaths Paths => new(Program, _data, Path.Combine(_data, "update"));
+
+    private UpdateState ServiceState => Paths.State;
 
     [Fact]
     public async Task InstallsANewerReleaseThatConfirms()
@@ -118,8 +120,7 @@ public sealed class SelfUpdateTests : IDisposable
             UpdatePublicKey = Convert.ToBase64String(_signingKey.ExportSubjectPublicKeyInfo()),
             DataDirectory = _data
         };
-        var paths = new LinuxUpdatePaths(Program, _data, Path.Combine(_data, "update"));
-        return new LinuxUpdater(settings, paths, new HubUpdateSource(_http, settings), new CommandRunner(), NullLogger.Instance)
+        return new LinuxUpdater(settings, Paths, new HubUpdateSource(_http, settings), new CommandRunner(), NullLogger.Instance)
         {
             ConfirmationTimeout = TimeSpan.FromSeconds(2),
             PollInterval = TimeSpan.FromMilliseconds(50)
