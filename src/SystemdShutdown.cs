@@ -26,26 +26,26 @@ public static class SystemdShutdown
         var queue = commands.Run("systemctl", ["list-jobs", "--no-legend", "--plain", "--no-pager"], SystemctlTimeout);
         // Plain list-jobs columns are job id, unit, type and state; a line with fewer than two
         // columns gives null.
-        var kinds = queue.Output
-            .Split('\n', StringSplitOptions.None)
+        var units = queue.Output
+            .Split('\n')
             .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1));
         // The system is stopping but no known target is queued, so the generic kind is used.
-        return KindFromTargets(kinds) ?? "Shutdown";
+        return KindFromTargets(units) ?? "Shutdown";
     }
 
     private static string? KindFromTargets(IEnumerable<string?> units)
     {
         // Nulls from short job lines are dropped here.
-        var finishedUnits = units.Where(unit => unit is not null).ToHashSet(StringComparer.Ordinal);
+        var targets = units.Where(unit => unit is not null).ToHashSet(StringComparer.Ordinal);
         // Restart wins over power-off when targets of both kinds are present.
-        if (finishedUnits.Contains("reboot.target")
-            || finishedUnits.Contains("kexec.target")
-            || finishedUnits.Contains("soft-reboot.target"))
+        if (targets.Contains("reboot.target")
+            || targets.Contains("kexec.target")
+            || targets.Contains("soft-reboot.target"))
             return "Restart";
-        if (finishedUnits.Contains("poweroff.target")
-            || finishedUnits.Contains("halt.target"))
+        if (targets.Contains("poweroff.target")
+            || targets.Contains("halt.target"))
             return "PowerOff";
-        return finishedUnits.Contains("shutdown.target") ? "Shutdown" : null;
+        return targets.Contains("shutdown.target") ? "Shutdown" : null;
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ public static class SystemdShutdown
         // A nonzero exit, for example when there is no previous boot, gives null.
         if (result.ExitCode == 0)
         {
-            return ParsePrevious(result.Output.Split('\n', StringSplitOptions.None));
+            return ParsePrevious(result.Output.Split('\n'));
         }
         return null;
     }
