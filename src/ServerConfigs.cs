@@ -19,10 +19,10 @@ public static partial class ServerConfigs
 
     public static List<CertificateUse> Nginx(HostFiles files, string mainFile = "/etc/nginx/nginx.conf")
     {
-        var roots = new List<CertificateUse>();
+        var result = new List<CertificateUse>();
         if (!files.Exists(mainFile))
         {
-            return roots;
+            return result;
         }
 
         var baseDir = Path.GetDirectoryName(mainFile)!;
@@ -37,10 +37,10 @@ public static partial class ServerConfigs
             var defaultCerts = Certificates(block, baseDir);
             foreach (var server in block.Where(d => d.Name == "server" && d.Block != null))
             {
-                AddNginxServer(roots, server.Block!, defaultCerts, baseDir, root.Name == "stream");
+                AddNginxServer(result, server.Block!, defaultCerts, baseDir, root.Name == "stream");
             }
         }
-        return roots;
+        return result;
     }
 
     private static void AddNginxServer(
@@ -455,11 +455,11 @@ public static partial class ServerConfigs
     public static List<CertificateUse> Dovecot(HostFiles files, string configDir = "/etc/dovecot")
     {
         var result = new List<CertificateUse>();
-        var ssl = new[] { configDir + "/dovecot.conf", configDir + "/local.conf" }
+        var configFiles = new[] { configDir + "/dovecot.conf", configDir + "/local.conf" }
             .Concat(files.List(configDir + "/conf.d")
                 .Where(n => n.EndsWith(".conf", StringComparison.Ordinal))
                 .Select(n => configDir + "/conf.d/" + n));
-        foreach (var file in ssl)
+        foreach (var file in configFiles)
         {
             foreach (var (key, value) in KeyValues(files.Read(file), false))
             {
