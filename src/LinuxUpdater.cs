@@ -16,7 +16,6 @@ namespace LinuxMonitor.Service.Platform;
 /// report within the confirmation timeout.
 /// </summary>
 public class LinuxUpdater
-
 {
     private readonly MonitorSettings _settings;
     private readonly LinuxUpdatePaths _paths;
@@ -31,13 +30,12 @@ public class LinuxUpdater
         _source = source;
         _commands = commands;
         _logger = logger;
-        PollInterval = TimeSpan.FromSeconds(15);
     }
 
     /// <summary>
     /// How often the new build is looked for once the restart is done.
     /// </summary>
-    public TimeSpan PollInterval { get; init; }
+    public TimeSpan PollInterval { get; init; } = TimeSpan.FromSeconds(15);
 
     /// <summary>
     /// How long the restarted build gets to report before the install is rolled back. When unset,
@@ -79,7 +77,7 @@ public class LinuxUpdater
 
         // The mode applies only when the directory is created here; an existing work directory
         // keeps whatever mode it already has.
-        Directory.CreateDirectory(_paths.WorkDirectory, UnixFileMode.UserExecute | UnixFileMode.UserWrite | UnixFileMode.UserRead);
+        Directory.CreateDirectory(_paths.WorkDirectory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var state = State;
         // --now skips only the interval check. A disabled updater, a missing release key or a
         // stopped service still end the run.
@@ -269,7 +267,7 @@ public class LinuxUpdater
         // filesystem. The program path never holds a half-copied file.
         File.Copy(BackupPath, staged, overwrite: true);
         // 0755: only root writes it, and everyone can run it.
-        File.SetUnixFileMode(staged, UnixFileMode.OtherExecute | UnixFileMode.OtherRead | UnixFileMode.GroupExecute | UnixFileMode.GroupRead | UnixFileMode.UserExecute | UnixFileMode.UserWrite | UnixFileMode.UserRead);
+        File.SetUnixFileMode(staged, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
         File.Move(staged, _paths.Program, overwrite: true);
 
         var restart = _commands.Run("systemctl", ["restart", "linuxmonitor.service"], TimeSpan.FromMinutes(2));
