@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using WindowsMonitor.Agent;
 
 namespace LinuxMonitor.Service.Platform;

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using LinuxMonitor.Service;
 using Microsoft.Extensions.Logging;
 using WindowsMonitor.Agent;
 

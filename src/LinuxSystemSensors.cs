@@ -1,10 +1,8 @@
-using WindowsMonitor.Contracts;
-
 namespace LinuxMonitor.Service.Platform;
 
 /// <summary>
-/// Jiffy counters from the «cpu» line of /proc/stat. The values that matter are the <em>deltas</em>
-/// between two samples: «busy» time against «total» time.
+/// Jiffy counters from the <c>cpu</c> line of /proc/stat. The values that matter are the <em>deltas</em>
+/// between two samples: busy time against total time.
 /// </summary>
 public readonly record struct CpuTimes(ulong Busy, ulong Total)
 {

@@ -161,7 +161,7 @@ public class SystemdServiceSource(ICommandRunner commands) : IServiceSource
             id.EndsWith(".service", StringComparison.Ordinal) ? id[..^".service".Length] : id,
             p.GetValueOrDefault("Description") is { Length: > 0 } d ? d : null,
             status, startup,
-            userStopped | conditionSkipped, false);
+            userStopped || conditionSkipped, false);
     }
 
     /// <summary>The first line of the text, trimmed.</summary>
